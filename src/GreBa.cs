@@ -4,6 +4,8 @@ using System.Runtime.Versioning;
 using System.Windows.Forms;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 
+[assembly: BootstrapperApplication(typeof(BaUi.GreBa))]
+
 namespace BaUi
 {
     /// <summary>

@@ -101,6 +101,12 @@ namespace BaUi.Strings {
             }
         }
         
+        internal static string ErrorMessageInstall {
+            get {
+                return ResourceManager.GetString("ErrorMessageInstall", resourceCulture);
+            }
+        }
+        
         internal static string ErrorMessageNoOutlook {
             get {
                 return ResourceManager.GetString("ErrorMessageNoOutlook", resourceCulture);
