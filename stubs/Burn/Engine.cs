@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Runtime.Remoting;
 using System.Runtime.Remoting.Lifetime;
 using System.Text;
 using System.Threading;
@@ -18,7 +19,7 @@ using Microsoft.Win32;
 
 namespace Burn
 {
-    public class Engine : MarshalByRefObject, IBootstrapperEngine
+    public class Engine : MarshalByRefObject, IBootstrapperEngine, ISponsor
     {
         private const string StateKey = @"Software\BurnStandIn";
         private const int NotFound = unchecked((int)0x80070490);
@@ -100,7 +101,7 @@ namespace Burn
             Type factoryType = typeof(BootstrapperApplicationFactory);
             BootstrapperApplicationFactory factory = (BootstrapperApplicationFactory)this.Domain.CreateInstanceAndUnwrap(factoryType.Assembly.FullName, factoryType.FullName);
             this.application = factory.Create(this, ref command);
-            new ClientSponsor().Register((MarshalByRefObject)this.application);
+            ((ILease)RemotingServices.GetLifetimeService((MarshalByRefObject)this.application)).Register(this);
             this.application.OnStartup();
 
             while (this.exitCode == null)
@@ -113,6 +114,14 @@ namespace Burn
         public override object InitializeLifetimeService()
         {
             return null;
+        }
+
+        /// <summary>
+        /// Keeps the application alive however long the wizard waits for its user.
+        /// </summary>
+        public TimeSpan Renewal(ILease lease)
+        {
+            return TimeSpan.FromMinutes(10);
         }
 
         private static void SetField(object command, string name, object value)
