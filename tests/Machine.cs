@@ -75,9 +75,13 @@ namespace Tests
             ProcessStartInfo start = new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(Folder, "Burn.exe"), bundle }.Concat(args))) { UseShellExecute = false, RedirectStandardOutput = true };
             using (Process process = Process.Start(start))
             {
-                string output = process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(60000));
-                return Tuple.Create(process.ExitCode, output);
+                bool exited = process.WaitForExit(60000);
+                if (!exited)
+                {
+                    process.Kill();
+                }
+                Assert.True(exited);
+                return Tuple.Create(process.ExitCode, process.StandardOutput.ReadToEnd());
             }
         }
 
@@ -88,6 +92,7 @@ namespace Tests
         {
             this.engine = new Engine();
             this.thread = new Thread(() => this.exitCode = this.engine.Run(new[] { bundle }.Concat(args).ToArray()));
+            this.thread.IsBackground = true;
             this.thread.Start();
             while (this.engine.Domain == null)
             {
