@@ -44,8 +44,15 @@ namespace Burn
 
         public static void Main(string[] args)
         {
-            Environment.Exit(new Engine().Run(args));
+            int code = new Engine().Run(args);
+            Console.Out.Flush();
+            // Ends at once, as Burn does: Mono's Environment.Exit can crash or hang while the
+            // application's UI thread still waits in its message loop.
+            _exit(code);
         }
+
+        [DllImport("libc")]
+        private static extern void _exit(int status);
 
         /// <summary>
         /// Usage: Burn.exe BUNDLE [-quiet|-passive] [-repair|-uninstall|-modify] [NAME=VALUE]...
