@@ -222,31 +222,29 @@ namespace BaUi
 
         private void ShowError()
         {
+            string title = Strings.Strings.ErrorMessageTitleInstall;
+            string message;
             switch (GreBa.Planner.CurrentErrorMode)
             {
                 case Planner.ErrorMode.RebootPending:
-                    this.ErrorTitleLabel.Text = Strings.Strings.ErrorMessageTitleReboot;
-                    this.ErrorMessageLabel.Text = Strings.Strings.ErrorMessageReboot;
-                    return;
-                case Planner.ErrorMode.WrongOS:
-                case Planner.ErrorMode.WrongBitness:
-                case Planner.ErrorMode.NoOutlook:
-                case Planner.ErrorMode.Install:
-                    this.ErrorTitleLabel.Text = Strings.Strings.ErrorMessageTitleInstall;
-                    this.ErrorMessageLabel.Text = GreBa.Planner.CurrentErrorMode == Planner.ErrorMode.WrongOS ? Strings.Strings.ErrorMessageWinVersion
-                        : GreBa.Planner.CurrentErrorMode == Planner.ErrorMode.WrongBitness ? Strings.Strings.ErrorMessageBitness
-                        : GreBa.Planner.CurrentErrorMode == Planner.ErrorMode.NoOutlook ? Strings.Strings.ErrorMessageNoOutlook
-                        : Strings.Strings.ErrorMessageInstall;
-                    return;
+                    title = Strings.Strings.ErrorMessageTitleReboot;
+                    message = Strings.Strings.ErrorMessageReboot;
+                    break;
+                case Planner.ErrorMode.WrongOS: message = Strings.Strings.ErrorMessageWinVersion; break;
+                case Planner.ErrorMode.WrongBitness: message = Strings.Strings.ErrorMessageBitness; break;
+                case Planner.ErrorMode.NoOutlook: message = Strings.Strings.ErrorMessageNoOutlook; break;
+                case Planner.ErrorMode.Install: message = Strings.Strings.ErrorMessageInstall; break;
                 case Planner.ErrorMode.Uninstall:
-                    this.ErrorTitleLabel.Text = Strings.Strings.ErrorMessageTitleUninstall;
-                    this.ErrorMessageLabel.Text = Strings.Strings.ErrorMessageUninstall;
-                    return;
+                    title = Strings.Strings.ErrorMessageTitleUninstall;
+                    message = Strings.Strings.ErrorMessageUninstall;
+                    break;
                 default:
-                    this.ErrorTitleLabel.Text = Strings.Strings.ErrorMessageTitleUnknown;
-                    this.ErrorMessageLabel.Text = Strings.Strings.ErrorMessageUnknown;
-                    return;
+                    title = Strings.Strings.ErrorMessageTitleUnknown;
+                    message = Strings.Strings.ErrorMessageUnknown;
+                    break;
             }
+            this.ErrorTitleLabel.Text = title;
+            this.ErrorMessageLabel.Text = message;
         }
 
         private void UpdateButtons()

@@ -162,9 +162,9 @@ namespace Burn
         {
             string registered = ReadState("BundleVersion");
             this.application.OnDetectBegin(registered.Length > 0, this.chain.Count);
-            if (registered.Length > 0 && new Version(registered) != this.version)
+            Version old = registered.Length > 0 ? new Version(registered) : this.version;
+            if (old != this.version)
             {
-                Version old = new Version(registered);
                 long qword = ((long)old.Major << 48) | ((long)old.Minor << 32) | ((long)Math.Max(old.Build, 0) << 16) | (long)Math.Max(old.Revision, 0);
                 this.application.OnDetectRelatedBundle("Bundle", RelationType.Upgrade, string.Empty, true, qword, old < this.version ? RelatedOperation.MajorUpgrade : RelatedOperation.Downgrade);
             }
