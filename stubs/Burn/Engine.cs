@@ -202,7 +202,8 @@ namespace Burn
                 string id = this.chain[i][0];
                 RequestState state = this.planned[id];
                 bool installed = this.present.Contains(id);
-                if (state != RequestState.Repair && !(state == RequestState.Present && !installed) && !(state == RequestState.Absent && installed))
+                bool changes = state == RequestState.Repair || (state == RequestState.Present && !installed) || (state == RequestState.Absent && installed);
+                if (!changes)
                 {
                     continue;
                 }
