@@ -342,16 +342,18 @@ namespace BaUi
                 string bitness = Registry.GetValue(string.Format(@"HKEY_LOCAL_MACHINE\Software\Microsoft\Office\{0}\Outlook", ver), "Bitness", string.Empty) as string;
                 if (!string.IsNullOrEmpty(bitness))
                 {
-                    string keyName = string.Format(@"HKEY_LOCAL_MACHINE\Software\Microsoft\Office\{0}\Outlook\InstallRoot", ver);
+                    // Counts only with an install path.
+                    string keyName = string.Format(@"Software\Microsoft\Office\{0}\Outlook\InstallRoot", ver);
                     if (string.Equals(bitness, "x86"))
                     {
-                        Registry.GetValue(keyName, "Path", string.Empty);
-                        this.Model.Engine.Log(LogLevel.Verbose, string.Format("Found Outlook {0} 32-Bit", ver));
-                        outlookBitness = 32;
+                        if (!string.IsNullOrEmpty(Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + keyName, "Path", string.Empty) as string))
+                        {
+                            this.Model.Engine.Log(LogLevel.Verbose, string.Format("Found Outlook {0} 32-Bit", ver));
+                            outlookBitness = 32;
+                        }
                     }
-                    else
+                    else if (!string.IsNullOrEmpty(Read64BitRegistry.RegistryWow6432.GetRegKey64(Read64BitRegistry.RegHive.HKEY_LOCAL_MACHINE, keyName, "Path")))
                     {
-                        Read64BitRegistry.RegistryWow6432.GetRegKey64(Read64BitRegistry.RegHive.HKEY_LOCAL_MACHINE, keyName, "Path");
                         this.Model.Engine.Log(LogLevel.Verbose, string.Format("Found Outlook {0} 64-Bit", ver));
                         outlookBitness = 64;
                     }
@@ -378,12 +380,12 @@ namespace BaUi
 
             foreach (LanguagePair lang in this.SupportedLanguages)
             {
-                // A code name starting with the found value counts as supported, e.g. "fr-FR"
-                // matches "fr-FR".
-                if (lang.CodeName.StartsWith(language, System.StringComparison.OrdinalIgnoreCase))
+                // A code name starting with the found value counts as supported and is applied in
+                // full, e.g. "fr" and "fr-FR" give "fr-FR"; an empty value matches none.
+                if (language.Length > 0 && lang.CodeName.StartsWith(language, System.StringComparison.OrdinalIgnoreCase))
                 {
-                    this.SetLanguage(language);
-                    return language;
+                    this.SetLanguage(lang.CodeName);
+                    return lang.CodeName;
                 }
             }
 

@@ -22,7 +22,6 @@ namespace Tests
     /// </summary>
     public class Machine : MarshalByRefObject
     {
-        public const string Outlook64 = @"Software\Microsoft\Office\15.0\Outlook";
         public const string State = @"Software\BurnStandIn";
         public const string Chain = "1.0.0.0\nvcredist_x86\nvcredist_x64\nGre_x86\nGre_x64\nMountWizard\n";
 
@@ -57,6 +56,15 @@ namespace Tests
                 opened.SetValue(name, value);
                 opened.Flush();
             }
+        }
+
+        /// <summary>
+        /// 64-bit Outlook 2013: its Bitness value and its install path.
+        /// </summary>
+        public void SetOutlook64()
+        {
+            this.Set(@"Software\Microsoft\Office\15.0\Outlook", "Bitness", "x64");
+            this.Set(@"Software\Microsoft\Office\15.0\Outlook\InstallRoot", "Path", @"C:\Office15");
         }
 
         public string Installed()

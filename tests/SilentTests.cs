@@ -15,7 +15,7 @@ namespace Tests
         [Fact]
         public void InstallWith64BitOutlookTakesTheX64Package()
         {
-            this.machine.Set(Machine.Outlook64, "Bitness", "x64");
+            this.machine.SetOutlook64();
             Tuple<int, string> run = this.machine.Run(this.bundle, "-quiet");
             Assert.Equal(0, run.Item1);
             Assert.Equal("vcredist_x86;vcredist_x64;Gre_x64;MountWizard", this.machine.Installed());
@@ -39,7 +39,7 @@ namespace Tests
         {
             if (outlook)
             {
-                this.machine.Set(Machine.Outlook64, "Bitness", "x64");
+                this.machine.SetOutlook64();
             }
             if (restartPending)
             {
@@ -83,7 +83,7 @@ namespace Tests
         [Fact]
         public void AFailingPackageRollsBackAndItsStatusIsTheExitCode()
         {
-            this.machine.Set(Machine.Outlook64, "Bitness", "x64");
+            this.machine.SetOutlook64();
             Tuple<int, string> run = this.machine.Run(Machine.Bundle(Machine.Chain.Replace("Gre_x64", "Gre_x64 1603")), "-quiet");
             Assert.Contains("Exit code: -2147023293 (0x80070643)", run.Item2);
             Assert.Equal(0x43, run.Item1);
@@ -93,7 +93,7 @@ namespace Tests
         [Fact]
         public void ANewerBundleOverAnOlderOneIsAnUpgrade()
         {
-            this.machine.Set(Machine.Outlook64, "Bitness", "x64");
+            this.machine.SetOutlook64();
             this.machine.Set(Machine.State, "BundleVersion", "0.9.0.0");
             Tuple<int, string> run = this.machine.Run(this.bundle, "-quiet");
             Assert.Equal(0, run.Item1);

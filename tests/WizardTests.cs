@@ -44,7 +44,7 @@ namespace Tests
         [Fact]
         public void AFullInstallGoesThroughEveryPage()
         {
-            this.machine.Set(Machine.Outlook64, "Bitness", "x64");
+            this.machine.SetOutlook64();
             Driver wizard = this.machine.Start(this.bundle);
             InstallThroughPages(wizard);
             Assert.True(wizard.Shows("InstallFinishPageTitle"));
@@ -84,7 +84,7 @@ namespace Tests
         [Fact]
         public void CancelDuringTheApplyRollsBackToTheErrorPage()
         {
-            this.machine.Set(Machine.Outlook64, "Bitness", "x64");
+            this.machine.SetOutlook64();
             Driver wizard = this.machine.Start(this.bundle);
             InstallThroughPages(wizard);
             wizard.Press("Cancel");
@@ -99,7 +99,7 @@ namespace Tests
         [Fact]
         public void APassiveInstallAsksNothing()
         {
-            this.machine.Set(Machine.Outlook64, "Bitness", "x64");
+            this.machine.SetOutlook64();
             this.machine.Start(this.bundle, "-passive");
             Assert.Equal(0, this.machine.Wait());
             Assert.Equal("vcredist_x86;vcredist_x64;Gre_x64;MountWizard", this.machine.Installed());
