@@ -1,6 +1,4 @@
 using System;
-using System.Security;
-using System.Runtime.Versioning;
 using System.Windows.Forms;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 

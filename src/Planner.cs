@@ -225,8 +225,7 @@ namespace BaUi
 
             // The engine sets VersionNT64 only on a 64-bit OS, so its absence is reported as
             // WrongBitness.
-            bool hasValue = this.Model.Engine.StringVariables.Contains("VersionNT64");
-            if (!hasValue)
+            if (!this.Model.Engine.StringVariables.Contains("VersionNT64"))
             {
                 this.CanInstall = false;
                 this.CurrentErrorMode = ErrorMode.WrongBitness;
@@ -288,8 +287,7 @@ namespace BaUi
             {
                 if (GreBa.Model.Command.Action == LaunchAction.Install)
                 {
-                    ErrorMode result = this.PrerequisiteCheck();
-                    if (result != ErrorMode.None)
+                    if (this.PrerequisiteCheck() != ErrorMode.None)
                     {
                         return;
                     }
